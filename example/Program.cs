@@ -1,7 +1,8 @@
 // An example host: it does the loader's and the game's part for the plug-in and no more. It loads the
 // plug-in, builds a small world from a file (one object a line: <Component> <x> <y> <z> <Biome>), runs
 // frames and prints each object's snow state at the start, whenever one changes and at the end.
-// Usage: Example <world file> [seconds, 3 by default] [-nographics]
+// Usage: Example <world file> [seconds, 3 by default] [-nographics] [expand_world_data]
+// [zenritor.blastedswimmingtarredbugfix]; either GUID loads that mod's stand-in before the plug-in.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -10,7 +11,8 @@ using BepInEx.Bootstrap;
 using NoSnowyBiome;
 using UnityEngine;
 
-var positional = args.Where(argument => argument != "-nographics").ToArray();
+const string WorldDataGuid = "expand_world_data", BuildingGuid = "zenritor.blastedswimmingtarredbugfix";
+var positional = args.Where(argument => argument is not ("-nographics" or WorldDataGuid or BuildingGuid)).ToArray();
 if (positional.Length == 0)
 {
     System.Console.Error.WriteLine("Usage: Example <world file> [seconds] [-nographics]");
@@ -27,6 +29,9 @@ T Load<T>() where T : BaseUnityPlugin
     Chainloader.PluginInfos[guid] = new PluginInfo { Instance = loaded };
     return loaded;
 }
+// The loader honours the plug-in's soft dependency: a partner mod loads first.
+if (args.Contains(WorldDataGuid)) Load<ExpandWorldData.ExpandWorldDataPlugin>();
+if (args.Contains(BuildingGuid)) Load<BlastedSwimmingTarredBugFix.BlastedSwimmingTarredBugFixPlugin>();
 var plugin = Load<NoSnowyBiomePlugin>();
 plugin.SendMessage("Start");
 
@@ -46,7 +51,7 @@ for (var number = 1; number <= lines.Length; number++)
         System.Console.WriteLine($"Line {number}: expected <Component> <x> <y> <z> <Biome>; skipped");
     else if (!components.TryGetValue(parts[0], out var component))
         System.Console.WriteLine($"Line {number}: unknown component {parts[0]}; skipped");
-    else if (!System.Enum.TryParse(parts[4], true, out Heightmap.Biome biome) || !System.Enum.IsDefined(biome) || biome == Heightmap.Biome.None)
+    else if (!TryGetBiome(parts[4], out var biome))
         System.Console.WriteLine($"Line {number}: unknown biome {parts[4]}; skipped");
     else
     {
@@ -61,6 +66,11 @@ for (var number = 1; number <= lines.Length; number++)
         typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(component).Invoke(gameObject, null);
     }
 }
+
+// With the world-data mod, its biomes are the world's too.
+bool TryGetBiome(string name, out Heightmap.Biome biome) =>
+    (args.Contains(WorldDataGuid) ? ExpandWorldData.Biome.BiomeManager.TryGetBiome(name, out biome)
+        : System.Enum.TryParse(name, true, out biome) && System.Enum.IsDefined(biome)) && biome != Heightmap.Biome.None;
 
 string State((string Label, Vector3 Position, Heightmap.Biome Biome, Renderer Renderer) placed) =>
     $"{placed.Label}: snow {(placed.Renderer.sharedMaterials[0].GetFloat("_AddSnow") > 0f ? "on" : "off")}";
