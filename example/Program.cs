@@ -15,7 +15,7 @@ const string WorldDataGuid = "expand_world_data", BuildingGuid = "zenritor.blast
 var positional = args.Where(argument => argument is not ("-nographics" or WorldDataGuid or BuildingGuid)).ToArray();
 if (positional.Length == 0)
 {
-    System.Console.Error.WriteLine("Usage: Example <world file> [seconds] [-nographics]");
+    System.Console.Error.WriteLine($"Usage: Example <world file> [seconds] [-nographics] [{WorldDataGuid}] [{BuildingGuid}]");
     return 1;
 }
 var seconds = positional.Length > 1 ? double.Parse(positional[1], System.Globalization.CultureInfo.InvariantCulture) : 3;
