@@ -10,8 +10,11 @@ namespace NoSnowyBiome
         private const string SnowProperty = "_AddSnow";
         private readonly List<(Renderer Renderer, Material[] Originals, Material[] Copies)> _changed = new();
 
-        internal static bool HasSnowMaterials(GameObject gameObject) =>
-            gameObject.GetComponentsInChildren<Renderer>(true).Any(renderer => renderer.sharedMaterials.Any(HasSnow));
+        internal static bool HasSnowMaterials(GameObject gameObject) => SnowyRenderers(gameObject).Any();
+
+        // Renderers on the object or any child, inactive ones too, with at least one snowy material.
+        private static IEnumerable<Renderer> SnowyRenderers(GameObject gameObject) =>
+            gameObject.GetComponentsInChildren<Renderer>(true).Where(renderer => renderer.sharedMaterials.Any(HasSnow));
 
         private static bool HasSnow(Material material) =>
             material != null && material.HasProperty(SnowProperty) && material.GetFloat(SnowProperty) > 0f;
@@ -29,7 +32,7 @@ namespace NoSnowyBiome
                 Restore();
                 return true;
             }
-            var renderers = gameObject.GetComponentsInChildren<Renderer>(true).Where(renderer => renderer.sharedMaterials.Any(HasSnow)).ToArray();
+            var renderers = SnowyRenderers(gameObject).ToArray();
             if (renderers.Length == 0) return false;
             BlastedBuildingCompat.BeforeMaterialsChange(owner);
             foreach (var renderer in renderers)
