@@ -234,10 +234,8 @@ namespace NoSnowyBiome
                 // Signatures are checked first so that a mismatch returns quietly instead of
                 // throwing in CreateDelegate.
                 if (register?.ReturnType != typeof(System.IDisposable) || beforeChange?.ReturnType != typeof(void)) return;
-                var delegateType = typeof(System.Func<System.Type, System.IDisposable>);
-                var registerDelegate = (System.Func<System.Type, System.IDisposable>)System.Delegate.CreateDelegate(delegateType, register);
-                var callbackType = typeof(System.Action<Component>);
-                System.Action<Component> callback = (System.Action<Component>)System.Delegate.CreateDelegate(callbackType, beforeChange);
+                var registerDelegate = (System.Func<System.Type, System.IDisposable>)System.Delegate.CreateDelegate(typeof(System.Func<System.Type, System.IDisposable>), register);
+                var callback = (System.Action<Component>)System.Delegate.CreateDelegate(typeof(System.Action<Component>), beforeChange);
                 _registration = registerDelegate(typeof(ConditionalSnowSuppressor));
                 // The callback is kept only while a registration exists, so notifications are
                 // never sent unregistered.
