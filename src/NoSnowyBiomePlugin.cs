@@ -596,10 +596,10 @@ namespace NoSnowyBiome
             _revision = plugin.RulesRevision;
             _position = position;
             _waterLevel = waterLevel;
-            var found = plugin.ShouldSuppress(position, out var biome, out var altitude);
-            var suppressed = _materials.SetSuppressed(gameObject, this, found);
+            var shouldSuppress = plugin.ShouldSuppress(position, out var biome, out var altitude);
+            var changed = _materials.SetSuppressed(gameObject, this, shouldSuppress);
             // The log fires only when materials were actually changed to suppress snow.
-            if (suppressed && found && NoSnowyBiomePlugin.VerboseLogging.Value)
+            if (changed && shouldSuppress && NoSnowyBiomePlugin.VerboseLogging.Value)
                 NoSnowyBiomePlugin.Log.LogInfo($"Suppressed snow on '{gameObject.name}' in biome {biome} at altitude {altitude:0.##}");
         }
     }
