@@ -480,7 +480,7 @@ namespace NoSnowyBiome
         /// </summary>
         private static long RefreshBudgetTicks => System.Math.Max(1L, System.Diagnostics.Stopwatch.Frequency / 1000L);
         internal const int MaxRefreshesPerFrame = 64;
-        private static readonly System.Collections.Generic.LinkedList<ConditionalSnowSuppressor> Active = new();
+        private static readonly LinkedList<ConditionalSnowSuppressor> Active = new();
         private static LinkedListNode<ConditionalSnowSuppressor> _cursor;
         private readonly SnowMaterialState _materials = new();
         private LinkedListNode<ConditionalSnowSuppressor> _node;
