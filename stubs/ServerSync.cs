@@ -7,8 +7,6 @@ namespace ServerSync
 {
     public sealed class ConfigSync
     {
-        private readonly List<object> _entries = new();
-
         public ConfigSync(string name) { }
 
         public string DisplayName { get; set; }
@@ -17,7 +15,8 @@ namespace ServerSync
         public bool IsLocked { get; set; }
         public bool IsSourceOfTruth => true;
 
-        public void AddConfigEntry<T>(ConfigEntry<T> entry) => _entries.Add(entry);
+        // With no server to share it with, a local entry keeps its own value.
+        public void AddConfigEntry<T>(ConfigEntry<T> entry) { }
     }
 
     public sealed class CustomSyncedValue<T>
